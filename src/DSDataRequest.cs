@@ -129,7 +129,8 @@ namespace Zalvizo.DswsApi
 
         /// <summary>
         /// Works on a list copy of the instrument's properties. For each set flag it removes the
-        /// first entry with that key and appends one with Value true. Example: with only
+        /// first entry with that key and appends one with Value true, and each entry of the
+        /// dictionary form does the same with its own key and value. Example: with only
         /// ReturnCurrency set and properties [ReturnCurrency=false], the result is
         /// [ReturnCurrency=true].
         /// </summary>
@@ -176,6 +177,16 @@ namespace Zalvizo.DswsApi
                 }
 
                 properties.Add(new DSStringObjectKVPair() { Key = DSInstrumentPropertyNames.ReturnNoDates.ToString(), Value = true });
+            }
+
+            // The dictionary form: each entry replaces the one with the same key, as a flag does.
+            if (_reqProps.Properties != null)
+            {
+                foreach (var entry in _reqProps.Properties)
+                {
+                    properties.Remove(properties.FirstOrDefault(x => x.Key == entry.Key));
+                    properties.Add(new DSStringObjectKVPair() { Key = entry.Key, Value = entry.Value });
+                }
             }
 
             // An empty result is stored as null, so an instrument that had an empty array ends up

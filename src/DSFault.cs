@@ -2,7 +2,7 @@ using System.Runtime.Serialization;
 
 namespace Zalvizo.DswsApi
 {
-    [DataContract(Namespace=DSServiceConstants.BasicHttpDataContractNamespace)]
+    [DataContract(Namespace=NamespaceConstants.DataContractV1)]
     public class DSFault
     {
         [DataMember]

@@ -408,8 +408,16 @@ namespace Zalvizo.DswsApi
 
 
                 dataChannelFactory.Endpoint.Contract.Operations.ToList()
-                    .ForEach(op => op.Behaviors.Find<DataContractSerializerOperationBehavior>()
-                        .MaxItemsInObjectGraph = epBehaviorOptions.MaxItemsInObjectGraph);
+                    .ForEach(op =>
+                    {
+                        // Some runtimes give the operations no serializer behavior: add one.
+                        if (op.Behaviors.Find<DataContractSerializerOperationBehavior>() == null)
+                        {
+                            op.Behaviors.Add(new DataContractSerializerOperationBehavior(op));
+                        }
+                        op.Behaviors.Find<DataContractSerializerOperationBehavior>()
+                            .MaxItemsInObjectGraph = epBehaviorOptions.MaxItemsInObjectGraph;
+                    });
 
 
                 tokenChannelFactory = dataChannelFactory;

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace Zalvizo.DswsApi
 {
-    [DataContract(Namespace=DSServiceConstants.BasicHttpDataContractNamespace)]
+    [DataContract(Namespace=NamespaceConstants.DataContractV1)]
     [KnownType(typeof(string[]))]
     [KnownType(typeof(int[]))]
     [KnownType(typeof(DateTime[]))]

@@ -276,7 +276,7 @@ namespace Zalvizo.DswsApi
             {
                 return new ClientWrapper()
                 {
-                    _svcImpl = DSClient.Options.EndPointType == DSEndPointTypes.Soap || DSClient.Options.EndPointType == DSEndPointTypes.Automatic ?
+                    _svcImpl = DSClient.Options.EndPointType == DSEndPointTypes.Soap || DSClient.Options.EndPointType == DSEndPointTypes.Default ?
                                     (IDSServiceClient)DSServiceClient_Soap.Create() :
                                     (IDSServiceClient)DSServiceClient_Rest.Create()
                 };

@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 
 namespace Zalvizo.DswsApi
 {
-    [DataContract(Namespace=DSServiceConstants.BasicHttpDataContractNamespace)]
+    [DataContract(Namespace=NamespaceConstants.DataContractV1)]
     public class KVPair<K, V>
     {
         [DataMember]
@@ -12,7 +12,7 @@ namespace Zalvizo.DswsApi
         public V Value { get; set; }
     }
 
-    [DataContract(Namespace = DSServiceConstants.BasicHttpDataContractNamespace)]
+    [DataContract(Namespace = NamespaceConstants.DataContractV1)]
     [KnownType(typeof(string[]))]
     [KnownType(typeof(int[]))]
     [KnownType(typeof(DateTime[]))]
@@ -27,7 +27,7 @@ namespace Zalvizo.DswsApi
     {
     }
 
-    [DataContract(Namespace = DSServiceConstants.BasicHttpDataContractNamespace)]
+    [DataContract(Namespace = NamespaceConstants.DataContractV1)]
     public class DSStringKVPair : KVPair<string, string>
     {
     }
