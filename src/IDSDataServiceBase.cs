@@ -207,7 +207,7 @@ namespace Zalvizo.DswsApi
                         {
                             symbolValueResponseList[i].AddRange(chunkResponse.DataTypeValues[i].SymbolValues);
                         }
-                        symbolKeys.AddRange(chunkResponse.SymbolNames);
+                        symbolKeys.AddRange(chunkResponse.SymbolNames ?? new DSStringKVPair[0]);
                     }
                 }
 
