@@ -177,5 +177,35 @@ namespace Zalvizo.DswsApi.Tests
             var tooLarge = Series(new DSInstrument(symbols), "PL", "PH");
             Assert.Equal("InvalidArgument", Assert.Throws<DSException>(() => DSClient.DataService.GetDataBundle(new[] { tooLarge })).Code);
         }
+
+        [Fact]
+        public void GetDataOverPlainSoap()
+        {
+            // The SOAP channel settings are read once a process, so plain SOAP runs in a domain of its own.
+            var domain = AppDomain.CreateDomain("PlainSoap", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("ServiceUri", _service.ServiceUri);
+                domain.SetData("Thumbprint", _service.Thumbprint);
+                domain.DoCallBack(GetDataOverPlainSoapInThisDomain);
+                Assert.Equal(10, domain.GetData("Values"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void GetDataOverPlainSoapInThisDomain()
+        {
+            var domain = AppDomain.CurrentDomain;
+            ServiceFixture.Trust((string)domain.GetData("Thumbprint"));
+            DSClient.Options.Advanced.ServiceUri = (Uri)domain.GetData("ServiceUri");
+            DSClient.Options.EndPointType = DSEndPointTypes.Soap;
+            DSClient.Options.EndPointBehavior.UseCompression = false;
+            DSClient.Options.UserName = ServiceFixture.UserName;
+            DSClient.Options.Password = ServiceFixture.Password;
+            domain.SetData("Values", DSClient.DataService.GetData(Series(new DSInstrument("VOD"), "PL"))["PL"]["VOD"].GetValue<double[]>().Length);
+        }
     }
 }

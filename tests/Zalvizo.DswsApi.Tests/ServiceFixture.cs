@@ -46,11 +46,20 @@ namespace Zalvizo.DswsApi.Tests
             {
                 throw new InvalidOperationException("The stand-in service did not start: " + line);
             }
-            string thumbprint = line.Substring(line.LastIndexOf(' ') + 1);
+            Thumbprint = line.Substring(line.LastIndexOf(' ') + 1);
+            ServiceUri = new Uri(string.Format("https://localhost:{0}/dswsclient/V1/DSService.svc", port));
+            Trust(Thumbprint);
+            DSClient.Options.Advanced.ServiceUri = ServiceUri;
+        }
+
+        public string Thumbprint { get; private set; }
+
+        public Uri ServiceUri { get; private set; }
+
+        public static void Trust(string thumbprint)
+        {
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
                 certificate != null && certificate.GetCertHashString() == thumbprint;
-
-            DSClient.Options.Advanced.ServiceUri = new Uri(string.Format("https://localhost:{0}/dswsclient/V1/DSService.svc", port));
         }
 
         /// <summary>
