@@ -94,11 +94,10 @@ namespace DswsService
             CheckToken(request.TokenValue);
             var symbols = Symbols(request.DataRequest.Instrument);
             var items = symbols.Length * Count(request.DataRequest.DataTypes);
-            if (items > _settings.ItemLimit)
+            if (Flag(request.DataRequest.Instrument.Properties, "IsList") && items > _settings.ItemLimit)
             {
                 throw new ServiceFault("ResponseTooLarge",
-                    string.Format("The request asks for {0} items, over the limit of {1}.", items, _settings.ItemLimit),
-                    Flag(request.DataRequest.Instrument.Properties, "IsList") ? "Lists" : null);
+                    string.Format("The list asks for {0} items, over the limit of {1}.", items, _settings.ItemLimit), "Lists");
             }
             return new DSGetDataResponse { DataResponse = Answer(request.DataRequest, symbols) };
         }
