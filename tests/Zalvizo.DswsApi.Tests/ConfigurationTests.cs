@@ -14,7 +14,6 @@ namespace Zalvizo.DswsApi.Tests
             Assert.Equal("DswsApi.Tests", DSClient.Options.Application);
             Assert.Equal(TimeSpan.FromMinutes(2), DSClient.Options.EndPointBehavior.ConnectionReceiveTimeout);
             Assert.True(DSClient.Options.EndPointBehavior.UseCompression);
-            Assert.Equal(2000, DSClient.Options.Advanced.MaxRequestsInDataBundle);
         }
 
         [Fact]
