@@ -278,8 +278,9 @@ namespace DswsService
 
             // Relative: a signed offset from today, with an optional unit (days when none).
             int offset;
-            var unit = char.IsLetter(text[text.Length - 1]) ? text.Substring(text.Length - 1).ToUpperInvariant() : "D";
-            var number = char.IsLetter(text[text.Length - 1]) ? text.Substring(0, text.Length - 1) : text;
+            bool hasUnit = char.IsLetter(text[text.Length - 1]);
+            var unit = hasUnit ? text.Substring(text.Length - 1).ToUpperInvariant() : "D";
+            var number = hasUnit ? text.Substring(0, text.Length - 1) : text;
             if ((text[0] == '-' || text[0] == '+') && int.TryParse(number, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out offset))
             {
                 return Step(today, unit, offset);

@@ -82,8 +82,16 @@ static async Task<byte[]> ReadBody(HttpContext context)
     return plain.ToArray();
 }
 
-static async Task Send(HttpContext context, int status, string contentType, byte[] body, bool zip)
+static async Task Send(HttpContext context, int status, string contentType, byte[] body)
 {
+    // A gzip body goes out compressed as such; any other goes out gzip-encoded to a caller asking for it.
+    bool zip = contentType == "application/x-gzip";
+    if (!zip && context.Request.Headers.AcceptEncoding.ToString().Contains("gzip", StringComparison.OrdinalIgnoreCase))
+    {
+        context.Response.Headers.ContentEncoding = "gzip";
+        zip = true;
+    }
+
     context.Response.StatusCode = status;
     context.Response.ContentType = contentType;
     if (zip)
@@ -96,11 +104,6 @@ static async Task Send(HttpContext context, int status, string contentType, byte
         body = zipped.ToArray();
     }
     await context.Response.Body.WriteAsync(body);
-}
-
-static bool AcceptsGZip(HttpContext context)
-{
-    return context.Request.Headers.AcceptEncoding.ToString().Contains("gzip", StringComparison.OrdinalIgnoreCase);
 }
 
 static async Task HandleSoap(HttpContext context, DataService service)
@@ -129,13 +132,8 @@ static async Task HandleSoap(HttpContext context, DataService service)
         reply = SoapFault(fault.Fault);
     }
 
-    // A compressed request gets a compressed answer of the same type; a plain one asking for gzip
-    // gets it as the HTTP content encoding.
-    if (!compressed && AcceptsGZip(context))
-    {
-        context.Response.Headers.ContentEncoding = "gzip";
-    }
-    await Send(context, status, compressed ? "application/x-gzip" : "text/xml; charset=utf-8", reply, compressed || AcceptsGZip(context));
+    // A compressed request gets a compressed answer of the same type.
+    await Send(context, status, compressed ? "application/x-gzip" : "text/xml; charset=utf-8", reply);
 }
 
 static T SoapArgument<T>(byte[] body, string operation, string parameter)
@@ -217,12 +215,8 @@ static async Task HandleRest(HttpContext context, DataService service)
     }
 
     using var written = new MemoryStream();
-    Serializer(method == "Ping" && status == 200 ? typeof(DSStringObjectKVPair[]) : result.GetType(), json).WriteObject(written, result);
-    if (AcceptsGZip(context))
-    {
-        context.Response.Headers.ContentEncoding = "gzip";
-    }
-    await Send(context, status, json ? "application/json" : "application/xml", written.ToArray(), AcceptsGZip(context));
+    Serializer(result.GetType(), json).WriteObject(written, result);
+    await Send(context, status, json ? "application/json" : "application/xml", written.ToArray());
 }
 
 static DSStringObjectKVPair[] PingProperties(string text)
