@@ -1,7 +1,8 @@
 /*
  * What the stand-in service does: checks the account and hands out tokens, and answers data
- * requests from the instruments and lists of data.json. Every value is computed from the
- * symbol's base figure, the datatype and the date, so the same request gets the same answer.
+ * requests from the instruments and lists of data.json, and expressions of them (Expression.cs).
+ * Every value is computed from the symbol's base figure, the datatype and the date, so the same
+ * request gets the same answer.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -93,12 +94,7 @@ namespace DswsService
         {
             CheckToken(request.TokenValue);
             var symbols = Symbols(request.DataRequest.Instrument);
-            var items = symbols.Length * Count(request.DataRequest.DataTypes);
-            if (Flag(request.DataRequest.Instrument.Properties, "IsList") && items > _settings.ItemLimit)
-            {
-                throw new ServiceFault("ResponseTooLarge",
-                    string.Format("The list asks for {0} items, over the limit of {1}.", items, _settings.ItemLimit), "Lists");
-            }
+            CheckList(request.DataRequest, symbols.Length * Count(request.DataRequest.DataTypes));
             return new DSGetDataResponse { DataResponse = Answer(request.DataRequest, symbols) };
         }
 
@@ -107,13 +103,26 @@ namespace DswsService
             CheckToken(request.TokenValue);
             var requests = request.DataRequests ?? new DSDataRequest[0];
             var symbols = requests.Select(x => Symbols(x.Instrument)).ToArray();
-            var items = requests.Select((x, i) => symbols[i].Length * Count(x.DataTypes)).Sum();
-            if (items > _settings.ItemLimit)
+            var items = requests.Select((x, i) => symbols[i].Length * Count(x.DataTypes)).ToArray();
+            for (int i = 0; i < requests.Length; i++)
+            {
+                CheckList(requests[i], items[i]);
+            }
+            if (items.Sum() > _settings.ItemLimit)
             {
                 throw new ServiceFault("InvalidArgument",
-                    string.Format("The bundle asks for {0} items, over the limit of {1}.", items, _settings.ItemLimit));
+                    string.Format("The bundle asks for {0} items, over the limit of {1}.", items.Sum(), _settings.ItemLimit));
             }
             return new DSGetDataBundleResponse { DataResponses = requests.Select((x, i) => Answer(x, symbols[i])).ToArray() };
+        }
+
+        private void CheckList(DSDataRequest request, int items)
+        {
+            if (Flag(request.Instrument.Properties, "IsList") && items > _settings.ItemLimit)
+            {
+                throw new ServiceFault("ResponseTooLarge",
+                    string.Format("The list asks for {0} items, over the limit of {1}.", items, _settings.ItemLimit), "Lists");
+            }
         }
 
         private void CheckToken(string token)
@@ -190,13 +199,9 @@ namespace DswsService
             response.DataTypeValues = request.DataTypes.Select(datatype => new DSDataTypeResponseValue
             {
                 DataType = datatype.Value,
-                SymbolValues = symbols.Select(x => Value(x, instrumentProperties, i =>
-                {
-                    var values = dates.Select(d => Compute(i, datatype.Value, d)).ToArray();
-                    return series
-                        ? new DSSymbolResponseValue { Type = DSSymbolResponseValueType.DoubleArray, Value = values }
-                        : new DSSymbolResponseValue { Type = DSSymbolResponseValueType.Double, Value = values[0] };
-                })).ToArray()
+                SymbolValues = symbols.Select(x => Flag(instrumentProperties, "IsExpression")
+                    ? Evaluate(x, datatype.Value, dates, series)
+                    : Value(x, instrumentProperties, i => Numbers(dates.Select(d => Compute(i, datatype.Value, d)).ToArray(), series))).ToArray()
             }).ToArray();
 
             var named = request.DataTypes.Where(x => Flag(x.Properties, "ReturnName")).ToArray();
@@ -216,7 +221,7 @@ namespace DswsService
             Catalog.Instrument instrument;
             if (!_instruments.TryGetValue(symbol, out instrument))
             {
-                return new DSSymbolResponseValue { Symbol = symbol, Type = DSSymbolResponseValueType.Error, Value = string.Format("$$ER: {0} NOT FOUND", symbol) };
+                return Error(symbol, string.Format("{0} NOT FOUND", symbol));
             }
 
             var value = make(instrument);
@@ -226,6 +231,34 @@ namespace DswsService
                 value.Currency = instrument.Currency;
             }
             return value;
+        }
+
+        private DSSymbolResponseValue Evaluate(string expression, string datatype, DateTime[] dates, bool series)
+        {
+            try
+            {
+                var values = dates.Select(d => Expression.Evaluate(expression, datatype, (symbol, type) =>
+                    _instruments.TryGetValue(symbol, out var instrument) ? Compute(instrument, type, d) : throw new FormatException(string.Format("{0} NOT FOUND", symbol))));
+                var value = Numbers(values.ToArray(), series);
+                value.Symbol = expression;
+                return value;
+            }
+            catch (FormatException e)
+            {
+                return Error(expression, e.Message);
+            }
+        }
+
+        private static DSSymbolResponseValue Numbers(double[] values, bool series)
+        {
+            return series
+                ? new DSSymbolResponseValue { Type = DSSymbolResponseValueType.DoubleArray, Value = values }
+                : new DSSymbolResponseValue { Type = DSSymbolResponseValueType.Double, Value = values[0] };
+        }
+
+        private static DSSymbolResponseValue Error(string symbol, string message)
+        {
+            return new DSSymbolResponseValue { Symbol = symbol, Type = DSSymbolResponseValueType.Error, Value = "$$ER: " + message };
         }
 
         private static double Compute(Catalog.Instrument instrument, string datatype, DateTime date)

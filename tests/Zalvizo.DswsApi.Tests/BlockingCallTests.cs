@@ -178,6 +178,39 @@ namespace Zalvizo.DswsApi.Tests
             Assert.Equal("InvalidArgument", Assert.Throws<DSException>(() => DSClient.DataService.GetDataBundle(new[] { tooLarge })).Code);
         }
 
+        [Theory]
+        [MemberData(nameof(Transports))]
+        public void GetDataBundleOfListOverTheLimitFallsBackOnBundles(DSEndPointTypes endPointType)
+        {
+            _service.Use(endPointType);
+            DSClient.Options.Advanced.MaxRequestsInDataBundle = ServiceFixture.ItemLimit;
+            var datatypes = new[] { "P", "PH", "PL", "PO", "MV", "VO" };
+            var response = DSClient.DataService.GetDataBundle(new[] { Series(new DSInstrument("LUKBIG12", DSInstrumentProperties.IsList), datatypes) }).Single();
+
+            Assert.Equal(datatypes, response.DataTypeValues.Select(x => x.DataType));
+            Assert.All(response.DataTypeValues, x => Assert.Equal(12, x.SymbolValues.Select(v => v.GetValue<double[]>()).Count()));
+            Assert.Contains(response["VO"].SymbolValues, x => x.Symbol == "BATS");
+        }
+
+        [Theory]
+        [MemberData(nameof(Transports))]
+        public void GetDataOfExpression(DSEndPointTypes endPointType)
+        {
+            _service.Use(endPointType);
+            const string expression = "VOD(PL) + VOD(PH)";
+            var sums = DSClient.DataService.GetData(Series(new DSInstrument(expression, DSInstrumentProperties.IsExpression), "P"))["P"][expression].GetValue<double[]>();
+            var terms = DSClient.DataService.GetData(Series(new DSInstrument("VOD"), "PL", "PH"));
+            var expected = terms["PL"]["VOD"].GetValue<double[]>().Zip(terms["PH"]["VOD"].GetValue<double[]>(), (low, high) => low + high).ToArray();
+            Assert.Equal(10, sums.Length);
+            Assert.All(Enumerable.Range(0, 10), i => Assert.Equal(expected[i], sums[i], 8));
+
+            foreach (var bad in new[] { "VOD(PL) +", "NOSUCH(PL) * 2" })
+            {
+                var value = DSClient.DataService.GetData(Series(new DSInstrument(bad, DSInstrumentProperties.IsExpression), "P"))["P"][bad];
+                Assert.Equal(DSSymbolResponseValueType.Error, value.Type);
+            }
+        }
+
         [Fact]
         public void GetDataOverPlainSoap()
         {
