@@ -108,10 +108,11 @@ namespace DswsService
             {
                 CheckList(requests[i], items[i]);
             }
-            if (items.Sum() > _settings.ItemLimit)
+            int total = items.Sum();
+            if (total > _settings.ItemLimit)
             {
                 throw new ServiceFault("InvalidArgument",
-                    string.Format("The bundle asks for {0} items, over the limit of {1}.", items.Sum(), _settings.ItemLimit));
+                    string.Format("The bundle asks for {0} items, over the limit of {1}.", total, _settings.ItemLimit));
             }
             return new DSGetDataBundleResponse { DataResponses = requests.Select((x, i) => Answer(x, symbols[i])).ToArray() };
         }
@@ -167,6 +168,7 @@ namespace DswsService
         {
             var instrumentProperties = request.Instrument.Properties;
             bool series = request.Date != null && request.Date.Kind == DSDateKind.TimeSeries;
+            bool expression = Flag(instrumentProperties, "IsExpression");
             var dates = series
                 ? Series(ParseDate(request.Date.Start), ParseDate(request.Date.End), request.Date.Frequency)
                 : new[] { ParseDate(request.Date == null ? null : request.Date.Start) };
@@ -199,7 +201,7 @@ namespace DswsService
             response.DataTypeValues = request.DataTypes.Select(datatype => new DSDataTypeResponseValue
             {
                 DataType = datatype.Value,
-                SymbolValues = symbols.Select(x => Flag(instrumentProperties, "IsExpression")
+                SymbolValues = symbols.Select(x => expression
                     ? Evaluate(x, datatype.Value, dates, series)
                     : Value(x, instrumentProperties, i => Numbers(dates.Select(d => Compute(i, datatype.Value, d)).ToArray(), series))).ToArray()
             }).ToArray();
