@@ -745,6 +745,12 @@ namespace Zalvizo.DswsApi
             {
                 lock (this)
                 {
+                    if (Thread.VolatileRead(ref _completedState) != c_StatePending)
+                    {
+                        /* Already finished by EnsureLogonCompleted */
+                        return;
+                    }
+
                     try
                     {
                         DSDataServiceAsyncImpl.Instance.EndLogonImpl(logonCompletedResult);

@@ -307,7 +307,11 @@ namespace Zalvizo.DswsApi
                 if (args.Error != null) {
                     parsedArgs = new IDSServiceOpCompletedEventArgs<TResp>(default(TResp), ToDSException(args.Error, wrappedState.EpType), false, userState);
                 } else {
-                    parsedArgs = new IDSServiceOpCompletedEventArgs<TResp>(GetResponseData<TResp>(wrappedState.EpType, args.Result), null, false, wrappedState.OriginalState);
+                    try {
+                        parsedArgs = new IDSServiceOpCompletedEventArgs<TResp>(GetResponseData<TResp>(wrappedState.EpType, args.Result), null, false, wrappedState.OriginalState);
+                    } catch (Exception e) {
+                        parsedArgs = new IDSServiceOpCompletedEventArgs<TResp>(default(TResp), ToDSException(e, wrappedState.EpType), false, wrappedState.OriginalState);
+                    }
                 }
                 wrappedState.WebClient.Dispose();
                 if (completed != null) {

@@ -97,6 +97,18 @@ namespace Zalvizo.DswsApi.Tests
             Assert.Equal("InvalidCredentials", Assert.IsType<DSException>(args.Error).Code);
         }
 
+        [Fact]
+        public void LogonAsyncReportsAnAnswerItCannotRead()
+        {
+            _service.Use(DSEndPointTypes.RestXml);
+            // This address answers every method with Ping's key-value list, which is no token response.
+            DSClient.Options.Advanced.ServiceUri = new Uri(_service.ServiceUri + "/rest/Ping?then=");
+            var service = DSClient.DataServiceAsync;
+            var args = Raised<IDSDataServiceAsync.LogonCompletedEventArgs>(h => service.LogonCompleted += h, h => service.LogonCompleted -= h, () => service.LogonAsync("mine"));
+            Assert.IsType<DSException>(args.Error);
+            Assert.Equal("mine", args.UserState);
+        }
+
         [Theory]
         [MemberData(nameof(Transports))]
         public void BeginEndGetDataLogsOnFirst(DSEndPointTypes endPointType)
@@ -109,6 +121,14 @@ namespace Zalvizo.DswsApi.Tests
 
             // With the token in hand the request goes straight out.
             Assert.Equal("SAP", service.EndGetData(Completed((callback, state) => service.BeginGetData(Series("SAP", "P"), callback, state))).Tag);
+
+            // Ended before the automatic logon finished: the callback still comes once, with the data.
+            _service.Use(endPointType);
+            int calls = 0;
+            var early = service.BeginGetData(Series("VOD", "PL"), result => Interlocked.Increment(ref calls), null);
+            Assert.Equal(3, service.EndGetData(early)["PL"]["VOD"].GetValue<double[]>().Length);
+            Thread.Sleep(500);
+            Assert.Equal(1, calls);
 
             _service.Use(endPointType);
             DSClient.Options.Password = "wrong";

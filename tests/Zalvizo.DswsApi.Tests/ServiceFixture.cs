@@ -68,6 +68,7 @@ namespace Zalvizo.DswsApi.Tests
         public void Use(DSEndPointTypes endPointType)
         {
             DSClient.Options.EndPointType = endPointType;
+            DSClient.Options.Advanced.ServiceUri = ServiceUri;
             DSClient.Options.UserName = UserName;
             DSClient.Options.Password = Password;
             DSClient.Options.SetCurrentToken(null, DateTime.MinValue);
