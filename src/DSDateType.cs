@@ -53,9 +53,9 @@ namespace Zalvizo.DswsApi
         /// <param name="date">A DateTime object, only the date part is used (time is ignored).</param>
         public static DSDateType Absolute(DateTime date)
         {
-            // The "s" format gives the sortable pattern, so midnight on 15 January 2015 becomes
-            // "2015-01-15T00:00:00".
-            return new DSDateType() {_value = date.ToString("s")};
+            // The time of day is dropped and the "s" format gives the sortable pattern, so any time
+            // on 15 January 2015 becomes "2015-01-15T00:00:00".
+            return new DSDateType() {_value = date.Date.ToString("s")};
         }
 
         /// <summary>

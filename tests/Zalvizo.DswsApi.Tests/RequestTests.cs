@@ -29,7 +29,7 @@ namespace Zalvizo.DswsApi.Tests
         [Fact]
         public void DateTypesGiveTheServiceForms()
         {
-            Assert.Equal("2015-01-15T00:00:00", DSDateType.Absolute(new DateTime(2015, 1, 15, 0, 0, 0)).Value);
+            Assert.Equal("2015-01-15T00:00:00", DSDateType.Absolute(new DateTime(2015, 1, 15, 13, 45, 30)).Value);
             Assert.Equal("-1", DSDateType.Relative(-1).Value);
             Assert.Equal("-0", DSDateType.Relative(0).Value);
             Assert.Equal("+3", DSDateType.Relative(3).Value);
