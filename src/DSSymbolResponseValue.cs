@@ -48,13 +48,13 @@ namespace Zalvizo.DswsApi
             {
                 if (isSingular)
                 {
-                    return (T)Convert.ChangeType(this.Value, desiredValueType);
+                    return (T)Convert.ChangeType(this.Value, Nullable.GetUnderlyingType(desiredValueType) ?? desiredValueType);
                 }
                 else
                 {
                     if (((Array)this.Value).GetLength(0) > 0)
                     {
-                        return (T)Convert.ChangeType(((Array)this.Value).GetValue(0), desiredValueType);
+                        return (T)Convert.ChangeType(((Array)this.Value).GetValue(0), Nullable.GetUnderlyingType(desiredValueType) ?? desiredValueType);
                     }
                     else
                     {
@@ -67,7 +67,7 @@ namespace Zalvizo.DswsApi
                 if (isSingular)
                 {
                     Array primitiveArray = Array.CreateInstance(desiredValueType.GetElementType(), 1);
-                    primitiveArray.SetValue(Convert.ChangeType(this.Value, desiredValueType.GetElementType()), 0);
+                    primitiveArray.SetValue(Convert.ChangeType(this.Value, Nullable.GetUnderlyingType(desiredValueType.GetElementType()) ?? desiredValueType.GetElementType()), 0);
                     return (T)(object)primitiveArray;
                 }
                 else
@@ -85,9 +85,9 @@ namespace Zalvizo.DswsApi
                         }
                         return (T)(object)primitiveArray;
                     }
-                    else if (elementType.IsGenericType && elementType.GetGenericTypeDefinition() == typeof(Nullable<>))
+                    else if (typeof(IConvertible).IsAssignableFrom(Nullable.GetUnderlyingType(elementType) ?? elementType))
                     {
-                        Type primitiveType = Nullable.GetUnderlyingType(elementType);
+                        Type primitiveType = Nullable.GetUnderlyingType(elementType) ?? elementType;
                         for (int i = 0; i < arrayVal.GetLength(0); i++)
                         {
                             primitiveArray.SetValue(SafeChangeType(arrayVal.GetValue(i), primitiveType, null), i);

@@ -179,6 +179,7 @@ namespace Zalvizo.DswsApi
                     Properties = request.Properties,
                     Date = request.Date
                 });
+                request.DataTypes = origDataTypes;
 
                 if (!requestsFromListReq.Any())
                 {
