@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace Zalvizo.DswsApi
 {
-    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://dsws.zalvizo.com/client/V1/")]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace=NamespaceConstants.DataContractV1)]
     public sealed class DSDataRequest
     {
         #region fields

@@ -5,7 +5,7 @@ namespace Zalvizo.DswsApi
     using System.Linq;
     using System.Runtime.Serialization;
     
-    [DataContract(Namespace = "http://dsws.zalvizo.com/client/V1/")]
+    [DataContract(Namespace = NamespaceConstants.DataContractV1)]
     public sealed class DSInstrument
     {
         public string[] Value { get; private set; }

@@ -5,7 +5,7 @@ namespace Zalvizo.DswsApi
     using System.Linq;
     using System.Runtime.Serialization;
 
-    [DataContract(Namespace = "http://dsws.zalvizo.com/client/V1/")]
+    [DataContract(Namespace = NamespaceConstants.DataContractV1)]
     public sealed class DSDataType
     {
         [DataMember]
@@ -32,7 +32,7 @@ namespace Zalvizo.DswsApi
         }
     }
 
-    [DataContract(Namespace = "http://dsws.zalvizo.com/client/V1/")]
+    [DataContract(Namespace = NamespaceConstants.DataContractV1)]
     public class DSDataResponse
     {
         [DataMember]
@@ -85,7 +85,7 @@ namespace Zalvizo.DswsApi
         }
     }
 
-    [DataContract(Namespace = "http://dsws.zalvizo.com/client/V1/")]
+    [DataContract(Namespace = NamespaceConstants.DataContractV1)]
     public class DSDataTypeResponseValue
     {
         [DataMember]
