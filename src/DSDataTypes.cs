@@ -77,7 +77,7 @@ namespace Zalvizo.DswsApi
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
             // The non-generic enumerator walks the same list as the generic one.
-            return ((System.Collections.IEnumerable)_datatypes).GetEnumerator();
+            return _datatypes.GetEnumerator();
         }
 
         #endregion

@@ -287,7 +287,7 @@ namespace Zalvizo.DswsApi
             {
                 if (_svcImpl != null)
                 {
-                    ((IDisposable)_svcImpl).Dispose();
+                    _svcImpl.Dispose();
                 }
             }
         }

@@ -127,7 +127,7 @@ namespace Zalvizo.DswsApi
             {
                 // Only messages of eventType that has been requested (on configuration level) are logged.
 
-                _traceSource.TraceEvent(level, 1, string.Format(CultureInfo.InvariantCulture, "{0}", string.Format(CultureInfo.InvariantCulture, format, args)));
+                _traceSource.TraceEvent(level, 1, string.Format(CultureInfo.InvariantCulture, format, args));
 
                 // Flushing after each event pushes the entry through the listeners at once, at the
                 // cost of a flush per message.
