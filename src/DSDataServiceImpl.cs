@@ -132,9 +132,9 @@ namespace Zalvizo.DswsApi
                 {
                     using (IDSDataServiceBase.ClientWrapper svc = IDSDataServiceBase.ClientWrapper.Create())
                     {
-                        DSGetDataResponse tokenResponse = svc.DSServiceClient.GetData(getDataRequest);
-                        responseOptions = tokenResponse.Properties.FromDSStringObjectKVPair();
-                        response = tokenResponse.DataResponse;
+                        DSGetDataResponse dataResponse = svc.DSServiceClient.GetData(getDataRequest);
+                        responseOptions = dataResponse.Properties.FromDSStringObjectKVPair();
+                        response = dataResponse.DataResponse;
                     }
                 }
                 catch (DSException ex)
@@ -149,7 +149,7 @@ namespace Zalvizo.DswsApi
                             (formattedRequests) => {
                                 using (IDSDataServiceBase.ClientWrapper svc = IDSDataServiceBase.ClientWrapper.Create())
                                 {
-                                    var respOpts = svc.DSServiceClient.GetDataBundle(new DSGetDataBundleRequest
+                                    var bundleResponse = svc.DSServiceClient.GetDataBundle(new DSGetDataBundleRequest
                                     {
                                         DataRequests = formattedRequests.ToArray(),
                                         TokenValue = getDataRequest.TokenValue,
@@ -157,10 +157,10 @@ namespace Zalvizo.DswsApi
                                     });
 
                                     // Capture the response options.
-                                    responseOptionsList.Add(respOpts.Properties.FromDSStringObjectKVPair());
+                                    responseOptionsList.Add(bundleResponse.Properties.FromDSStringObjectKVPair());
 
                                     // Return response.
-                                    return respOpts.DataResponses;
+                                    return bundleResponse.DataResponses;
                                 }
                             });
 

@@ -345,24 +345,24 @@ namespace Zalvizo.DswsApi
 			string contentType;
 			
 			var dataToSend = GetRequestData(epType, method, reqObject, out url, out contentType);
-			var wc = (HttpWebRequest)HttpWebRequest.Create(url);
-            wc.AutomaticDecompression = DSClient.Options.EndPointBehavior.UseCompression ? DecompressionMethods.Deflate | DecompressionMethods.GZip : DecompressionMethods.None;
+			var webRequest = (HttpWebRequest)HttpWebRequest.Create(url);
+            webRequest.AutomaticDecompression = DSClient.Options.EndPointBehavior.UseCompression ? DecompressionMethods.Deflate | DecompressionMethods.GZip : DecompressionMethods.None;
 			
 			if (DSClient.Options.EndPointBehavior.Proxy != null) {
-				wc.Proxy = DSClient.Options.EndPointBehavior.Proxy;
+				webRequest.Proxy = DSClient.Options.EndPointBehavior.Proxy;
 			}
 
-            wc.Method = "POST";
-            wc.ContentType = contentType;
-            wc.ContentLength = dataToSend.Length;
+            webRequest.Method = "POST";
+            webRequest.ContentType = contentType;
+            webRequest.ContentLength = dataToSend.Length;
 
-            using (var str = wc.GetRequestStream())
+            using (var str = webRequest.GetRequestStream())
             {
                 str.Write(dataToSend, 0, dataToSend.Length);
             }
 
-			var wrappedState = new WrappedState(callback, userState, wc, epType);
-            return new WrappedAsyncResult(wc.BeginGetResponse(new AsyncCallback(wrappedState.WrappedAsyncCallback), wrappedState));
+			var wrappedState = new WrappedState(callback, userState, webRequest, epType);
+            return new WrappedAsyncResult(webRequest.BeginGetResponse(new AsyncCallback(wrappedState.WrappedAsyncCallback), wrappedState));
 		}
 		
 		private TResp EndExecuteRestMethod<TResp>(IAsyncResult result)
