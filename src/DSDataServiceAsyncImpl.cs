@@ -318,7 +318,7 @@ namespace Zalvizo.DswsApi
 
         /// <summary>
         /// Called after the requests have been grouped properly by 'formatter' such that their
-        /// number of invidual requests is not too big for the service to handle (uale MaxRequestsInDataBundle) 
+        /// number of invidual requests is not too big for the service to handle (see MaxRequestsInDataBundle) 
         /// </summary>
         /// <param name="formatter">Formated requests grouped as explained above</param>
         /// <param name="requestOptions">Request options</param>

@@ -193,7 +193,7 @@ namespace Zalvizo.DswsApi
             {
                 var faultException = (FaultException<DSFault>)excep;
 
-                throw new DSException(
+                return new DSException(
                     faultException.Detail.Message,
                     faultException.Detail.Code,
                     faultException.Detail.SubCode,
@@ -201,7 +201,7 @@ namespace Zalvizo.DswsApi
             }
             else
             {
-                throw new DSException(excep.Message, excep);
+                return new DSException(excep.Message, excep);
             }
         }
 
